@@ -1,0 +1,7 @@
+namespace IZ.Core.Data
+{
+    /// <summary>Marks data that a dynamic page is built from.</summary>
+    public interface IItemizable
+    {
+    }
+}
