@@ -33,6 +33,9 @@ namespace Audio.Midi.Output
         private string _missingLogged;
         private int _virtualId = -1;    // bridge port id behind the "Chordzy" out source, -1 when none opened
 
+        /// <summary>The name of the app's own virtual port, as opened and listed below.</summary>
+        internal const string VirtualPortName = "Chordzy";
+
         /// <summary>Probed once and cached; a failed probe counts as false.</summary>
         public static bool IsWindows
         {
@@ -350,6 +353,21 @@ namespace Audio.Midi.Output
             _outputBridge?.Dispose();
             base.Dispose();
             ZContexts.Information(Log, "[MIDI] output disposed");
+        }
+    }
+}
+
+namespace Veldetro.Core.Tools
+{
+    /// <summary>Kept beside the output manager, whose virtual port it tells apart.</summary>
+    public static class ToolMidi
+    {
+        /// <summary>True for the key of the app's own virtual port and its numbered twins ("name (2)").</summary>
+        public static bool IsChordzyPort(string key)
+        {
+            var name = Audio.Midi.Output.MidiOutputManager.VirtualPortName;
+            return key == name || key.StartsWith(name + " (", StringComparison.Ordinal) && key.EndsWith(")", StringComparison.Ordinal)
+                && int.TryParse(key.Substring(name.Length + 2, key.Length - name.Length - 3), out _);
         }
     }
 }

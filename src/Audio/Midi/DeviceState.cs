@@ -1,0 +1,10 @@
+namespace Audio.Midi
+{
+    public enum DeviceState
+    {
+        Unknown,
+        Available,
+        Selected,
+        Missing
+    }
+}
