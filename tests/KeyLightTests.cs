@@ -148,6 +148,16 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void LightsNeverGoToTheAppsOwnPortOrItsTwins()
+        {
+            var own = MidiOutputManager.VirtualPortName;
+            using var audio = Start(own, own);
+            Assert.Equal(DeviceState.Available, audio.Midi.Output.GetDevice(own + " (2)").DeviceState);
+            audio.Prefs.KeyLights = new KeyLightSettings(own + " (2)", "notes", 0, 60, 64);
+            Assert.Equal(KeyLightStatus.Unavailable, audio.Midi.Output.Lights.Status);
+        }
+
+        [Fact]
         public void RefreshingProfileSendsTheLitKeysAgain()
         {
             using var audio = Start("Keys");

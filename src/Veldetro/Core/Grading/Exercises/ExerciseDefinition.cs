@@ -8,7 +8,7 @@ namespace Veldetro.Core.Grading.Exercises
     {
         /// <summary>True for "exercises/&lt;kind&gt;" and the paths below it, kind being the kebab name of a kind.</summary>
         public static bool IsLightweightPath(string path)
-            => path != null && Enum.GetValues(typeof(ExerciseKind)).Cast<ExerciseKind>()
+            => Enum.GetValues(typeof(ExerciseKind)).Cast<ExerciseKind>()
                 .Where(kind => kind != ExerciseKind.None)
                 .Select(kind => "exercises/" + kind.ToKebabCase(true))
                 .Any(p => path == p || path.StartsWith(p + "/", StringComparison.Ordinal));

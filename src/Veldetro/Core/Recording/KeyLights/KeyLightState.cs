@@ -18,14 +18,7 @@ namespace Veldetro.Core.Recording.KeyLights
 
         public KeyLightState(KeyLightSettings settings) => _settings = settings;
 
-        private IEnumerable<int> Range
-        {
-            get
-            {
-                int low = Math.Max(0, _settings.Low), high = Math.Min(127, _settings.High);
-                return low > high ? Enumerable.Empty<int>() : Enumerable.Range(low, high - low + 1);
-            }
-        }
+        private IEnumerable<int> Range => KeysOf(_settings);
 
         /// <summary>Every key of the range, on or off as the guide says (null: all off).</summary>
         public IReadOnlyList<byte[]> Resync(KeyGuide guide, double now)
@@ -44,7 +37,7 @@ namespace Veldetro.Core.Recording.KeyLights
         }
 
         /// <summary>Off for each key lit.</summary>
-        public IReadOnlyList<byte[]> Clear() => Sent(_lit.ToList().Select(key => Set(key, false)).ToList(), null);
+        public IReadOnlyList<byte[]> Clear() => _lit.ToList().Select(key => Set(key, false)).ToList();
 
         /// <summary>What is lit becomes unknown: the next Show sends in full.</summary>
         public void Forget()
@@ -63,7 +56,14 @@ namespace Veldetro.Core.Recording.KeyLights
 
         /// <summary>A guide of every key in the range.</summary>
         public static KeyGuide TestGuide(KeyLightSettings settings, long epoch)
-            => new KeyGuide(new KeyLightState(settings).Range, epoch);
+            => new KeyGuide(KeysOf(settings), epoch);
+
+        /// <summary>The keys from Low to High that are MIDI notes.</summary>
+        private static IEnumerable<int> KeysOf(KeyLightSettings settings)
+        {
+            int low = Math.Max(0, settings.Low), high = Math.Min(127, settings.High);
+            return low > high ? Enumerable.Empty<int>() : Enumerable.Range(low, high - low + 1);
+        }
 
         private static bool Wants(KeyGuide guide, int key) => guide?.Keys.Contains(key) == true;
 
@@ -80,9 +80,9 @@ namespace Veldetro.Core.Recording.KeyLights
             return on ? new[] { (byte)(0x90 | channel), (byte)key, (byte)127 } : new[] { (byte)(0x80 | channel), (byte)key, (byte)0 };
         }
 
-        private IReadOnlyList<byte[]> Sent(List<byte[]> frames, double? now)
+        private IReadOnlyList<byte[]> Sent(List<byte[]> frames, double now)
         {
-            if (frames.Count > 0 && now is double at) _lastSent = at;
+            if (frames.Count > 0) _lastSent = now;
             return frames;
         }
     }
