@@ -169,6 +169,13 @@ namespace Program.Tests
             Assert.Equal("", Received("Keys"));
             Frames(3, () => Received("Keys") != "");
             Assert.Equal("92407F", Received("Keys"));
+
+            // A changed setting while the refresh waits times the next one from its own resync.
+            Frames(1);
+            audio.Prefs.KeyLights = new KeyLightSettings("Keys", "notes-refreshed", 3, 60, 64);
+            MidiOUTDeviceSTANDALONE.Received.Clear();
+            Frames(2.5, () => Received("Keys") != "");
+            Assert.Equal("93407F", Received("Keys"));
         }
 
         [Fact]

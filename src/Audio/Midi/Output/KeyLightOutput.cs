@@ -162,6 +162,7 @@ namespace Audio.Midi.Output
             // Bumping the run stops a running test's delayed StopTest from acting after close.
             _testRun++;             // any running test ends unrun: the guard passes only for the current run
             _test = null;
+            _keepAliveRunning = false;  // a loop still waiting belongs to the old state and ends when it wakes
             // Clear is sent only with both state and port, since Send needs both.
             if (_state != null && _port != null) Send(_state.Clear());
             if (_port != null) _manager.ReleaseLights(_port);
@@ -233,24 +234,24 @@ namespace Audio.Midi.Output
             // Only one loop per instance; profiles without a positive keep-alive period get none.
             if (_keepAliveRunning || _settings.ProfileInfo is not { KeepAliveSeconds: > 0 } profile) return;
             _keepAliveRunning = true;
-            KeepAlive(profile.KeepAliveSeconds).Forget();
+            KeepAlive(_state, profile.KeepAliveSeconds).Forget();
         }
 
-        private async UniTaskVoid KeepAlive(double seconds)
+        private async UniTaskVoid KeepAlive(KeyLightState state, double seconds)
         {
             try
             {
-                // The loop ends itself once the port or state is gone, and the finally lets
-                // StartKeepAlive start a new one.
-                while (!_disposed && _state != null && _port != null)
+                // The loop ends itself once the port is gone or its state is replaced, and the
+                // finally lets StartKeepAlive start a new one for the same state.
+                while (!_disposed && _state == state && _port != null)
                 {
                     await UniTask.Delay(TimeSpan.FromSeconds(seconds), ignoreTimeScale: true);
-                    if (_state != null && _port != null && !_background) Send(_state.Tick(Now));
+                    if (_state == state && _port != null && !_background) Send(_state.Tick(Now));
                 }
             }
             finally
             {
-                _keepAliveRunning = false;
+                if (_state == state) _keepAliveRunning = false;
             }
         }
 

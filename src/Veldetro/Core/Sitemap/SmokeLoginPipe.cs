@@ -164,7 +164,7 @@ namespace Veldetro.Core.Sitemap
                 ValidateFifoDescriptor();
                 // Without this a reader closing early would deliver SIGPIPE to the process instead
                 // of an error return.
-                if (fcntl(_fifo, 73 /*F_SETNOSIGPIPE*/, 1) != 0) throw Invalid();
+                if (FileControl(_fifo, 73 /*F_SETNOSIGPIPE*/, 1) != 0) throw Invalid();
                 // A bound child owns its original pipe descriptor. Unlink immediately after
                 // connecting so a stale replacement input cannot inherit this session.
                 if (unlinkat(_directory, "input", 0) != 0) throw Invalid();
@@ -284,6 +284,13 @@ namespace Veldetro.Core.Sitemap
             if (RuntimeInformation.ProcessArchitecture != Architecture.X64) return fstat(fd, out stat);
             return fstat64(fd, out stat);
         }
+        // fcntl is variadic: Apple Silicon reads its third argument from the stack, so six unused
+        // register arguments put it there; Intel Mac reads it from the register.
+        private static int FileControl(int fd, int command, int value)
+        {
+            if (RuntimeInformation.ProcessArchitecture != Architecture.X64) return fcntlVariadic(fd, command, 0, 0, 0, 0, 0, 0, value);
+            return fcntl(fd, command, value);
+        }
         [DllImport("libc", SetLastError=true)] private static extern int mkdir(string path, ushort mode);
         [DllImport("libc", SetLastError=true)] private static extern int mkfifo(string path, ushort mode);
         [DllImport("libc", SetLastError=true)] private static extern int open(string path, int flags);
@@ -295,6 +302,7 @@ namespace Veldetro.Core.Sitemap
         [DllImport("libc", SetLastError=true)] private static extern int unlinkat(int directory, string path, int flags);
         [DllImport("libc", SetLastError=true)] private static extern int rmdir(string path);
         [DllImport("libc", SetLastError=true)] private static extern int fcntl(int fd, int command, int value);
+        [DllImport("libc", EntryPoint="fcntl", SetLastError=true)] private static extern int fcntlVariadic(int fd, int command, long x2, long x3, long x4, long x5, long x6, long x7, long value);
         [DllImport("libc")] private static extern uint getuid();
         [DllImport("libc", EntryPoint="lstat$INODE64", SetLastError=true)] private static extern int lstat64(string path, out DarwinStat stat);
         [DllImport("libc", EntryPoint="fstat$INODE64", SetLastError=true)] private static extern int fstat64(int fd, out DarwinStat stat);
