@@ -108,7 +108,7 @@ namespace Audio.Midi.Output
                     _virtualAttempted = true;
                     var (started, virtualPort) = MidiOutRouting.TryStart(
                         bridge.Init,
-                        wantVirtual ? () => bridge.OpenVirtualPort("Chordzy") : null,
+                        wantVirtual ? () => bridge.OpenVirtualPort(VirtualPortName) : null,
                         reason => ZContexts.Information(Log, "{reason}", reason));
                     _started = started;
                     if (wantVirtual) _virtualId = virtualPort;
@@ -138,7 +138,7 @@ namespace Audio.Midi.Output
 
             if (_virtualId >= 0)
             {
-                var virt = AddDevice(-1, "Chordzy", _ => new UnityMidiOutputDevice(Context, "Chordzy", _virtualId));
+                var virt = AddDevice(-1, VirtualPortName, _ => new UnityMidiOutputDevice(Context, VirtualPortName, _virtualId));
                 virt.DeviceIndex = -1;
                 virt.DeviceState = Current == virt ? DeviceState.Selected : DeviceState.Unknown;
                 previous.Remove(virt.DeviceKey);
@@ -153,7 +153,7 @@ namespace Audio.Midi.Output
                 seen[name] = prior + 1;
                 var disambiguator = prior == 0 ? 0 : prior + 1;
                 var key = UnityMidiDevice.GetDeviceKey(name, disambiguator);
-                if (key == "Chordzy" && _virtualId >= 0) continue;
+                if (key == VirtualPortName && _virtualId >= 0) continue;
                 var dev = AddDevice(i, key, _ => new UnityMidiOutputDevice(Context, name, -1, disambiguator));
                 dev.DeviceIndex = i;
                 if (dev != Current) dev.DeviceState = DeviceState.Available;
