@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Audio.Lib;
 using Audio.Lib.Users;
 using Cysharp.Threading.Tasks;
@@ -58,7 +59,7 @@ namespace Audio.Midi.Output
             // state and running test.
             if (_state != null && settings.IsOn && settings.Output == _settings.Output && settings.Profile == _settings.Profile
                 && settings.Channel == _settings.Channel && settings.Low == _settings.Low && settings.High == _settings.High)
-                return;  // a reload that changed nothing deliberate reopens no port and clears no test
+                return;
             // Close runs before the settings swap so the clearing burst goes out under the old
             // settings and port.
             Close();
@@ -160,7 +161,7 @@ namespace Audio.Midi.Output
         private void Close()
         {
             // Bumping the run stops a running test's delayed StopTest from acting after close.
-            _testRun++;             // any running test ends unrun: the guard passes only for the current run
+            _testRun++;
             _test = null;
             _keepAliveRunning = false;  // a loop still waiting belongs to the old state and ends when it wakes
             // Clear is sent only with both state and port, since Send needs both.
@@ -180,7 +181,7 @@ namespace Audio.Midi.Output
                 _port = null;
                 // Forget drops what the state believes is lit, so the next resync sends everything
                 // again.
-                _state.Forget();    // the device lost its lights on the unplug too: resend in full
+                _state.Forget();
                 SetStatus(KeyLightStatus.Unavailable);
             }
             else if (_port == null && Status != KeyLightStatus.Echoing)
@@ -256,7 +257,7 @@ namespace Audio.Midi.Output
         }
 
         /// <summary>A failed send means the port is gone: a missed frame is never resent, the next change folds it in.</summary>
-        private void Send(System.Collections.Generic.IReadOnlyList<byte[]> frames)
+        private void Send(IReadOnlyList<byte[]> frames)
         {
             if (frames == null || frames.Count == 0 || _port == null || _state == null) return;
             foreach (var frame in frames)
@@ -290,8 +291,8 @@ namespace Audio.Midi.Output
             if (_disposed) return;
             // Close runs before _disposed is set; setting it after keeps Reload and QueueFlush
             // from reopening or sending.
-            Close();                    // releases the lease with the sink
-            _disposed = true;           // closing reopens nothing again
+            Close();
+            _disposed = true;
             _manager.OnDevicesChanged.RemoveListener(OnDevicesChanged);
             Application.focusChanged -= OnFocusChanged;
             Application.quitting -= Dispose;
