@@ -126,7 +126,7 @@ namespace Veldetro.Core.Sitemap
             {
                 // A non-blocking write can be partial; _count resumes from where the previous call
                 // stopped.
-                long written = write(_fifo, gc.AddrOfPinnedObject() + _count, (UIntPtr)(uint)(frame.Length - _count)).ToInt64();
+                long written = write(_fifo, gc.AddrOfPinnedObject() + _count, (UIntPtr)(frame.Length - _count)).ToInt64();
                 if (written < 0)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -177,7 +177,7 @@ namespace Veldetro.Core.Sitemap
             if (_owner) throw Invalid();
             long received;
             var gc = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
-            try { received = read(_fifo, gc.AddrOfPinnedObject() + _count, (UIntPtr)(uint)(_buffer.Length - _count)).ToInt64(); }
+            try { received = read(_fifo, gc.AddrOfPinnedObject() + _count, (UIntPtr)(_buffer.Length - _count)).ToInt64(); }
             finally { gc.Free(); }
             if (received < 0)
             {
